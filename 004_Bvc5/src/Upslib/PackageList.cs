@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+
+
+using GaldeVan.ShippingAgent;
+using BVSoftware.Bvc5.Core.Shipping;
+
+namespace GaldeVan.ShippingAgent.Bvc5
+{
+    public class PackageList : List<Package>
+    {
+        public decimal GetTotalQuantity(string bvin)
+        {
+            decimal tq = 0;
+            foreach (Package p in this)
+            {
+                foreach (PackageItem pi in p.Items)
+                {
+                    if (pi.LineItemBvin.Equals(bvin, StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        tq += pi.Quantity;
+                    }
+                }
+            }
+            return tq;
+        }
+    }
+}
