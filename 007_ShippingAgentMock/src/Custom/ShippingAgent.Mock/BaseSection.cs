@@ -72,6 +72,7 @@ namespace GaldeVan.ShippingAgent.Mock {
     /// </summary>
     protected override InventoryResult GetOrderInventoryFromStore(string orderId) {
       return new InventoryResult() {
+        Success = true,
         Inventory = new List<GaldeVan.ShippingAgent.ItemCount>(new GaldeVan.ShippingAgent.ItemCount[] {
           new ItemCount() {
             Count = 10,
