@@ -37,5 +37,14 @@ namespace GaldeVan.ShippingAgent.Tests
                 .Element(Ns + "GetOrderResult").Element(Ns + "Order");
             Assert.Equal("I1005", (string)order.Element(Ns + "OrderNumber"));
         }
+
+        [Fact]
+        public void Bvc5AnswersGetPackageFromItsDataFile()
+        {
+            var package = Call("Bvc5.asmx", "GetPackage", new XElement(Ns + "orderId", "order-1"),
+                new XElement(Ns + "packageId", "package-1")).Element(Ns + "GetPackageResult").Element(Ns + "Package");
+            Assert.Equal("UPS Ground", (string)package.Element(Ns + "MethodName"));
+            Assert.Equal("Example Store", (string)package.Element(Ns + "Warehouse").Element(Ns + "Company"));
+        }
     }
 }

@@ -7,6 +7,7 @@ using BVSoftware.Bvc5.Core.Shipping;
 
 namespace GaldeVan.ShippingAgent.Bvc5
 {
+    using Package = BVSoftware.Bvc5.Core.Shipping.Package;
     public class PackageList : List<Package>
     {
         public decimal GetTotalQuantity(string bvin)
