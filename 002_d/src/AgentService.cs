@@ -363,7 +363,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
             try
             {
                 UriBuilder ub = new UriBuilder(Token.Instance.Store.StoreUrl);
-                if (Token.Instance.Store.Settings.SSLEnabled) ub.Scheme = "https";
+                if (Token.Instance.Store.Settings.SSLEnabled) { ub.Scheme = "https"; ub.Port = -1; }
                 ub.Path += path;
                 ub.Query = query;
                 return ub.Uri.ToString();

@@ -228,7 +228,7 @@ namespace GaldeVan.ShippingAgent
         }
 
         protected static bool StringsAreEqual(string s1, string s2,
-            StringComparison stringComparison)
+            StringComparison stringComparison = StringComparison.CurrentCulture)
         {
             if (String.IsNullOrEmpty(s1) && String.IsNullOrEmpty(s2))
                 return true;

@@ -46,5 +46,14 @@ namespace GaldeVan.ShippingAgent.Tests
             Assert.Equal("UPS Ground", (string)package.Element(Ns + "MethodName"));
             Assert.Equal("Example Store", (string)package.Element(Ns + "Warehouse").Element(Ns + "Company"));
         }
+
+        [Fact]
+        public void AbleCommerce7AnswersGetOrderFromItsDataFile()
+        {
+            var order = Call("AbleCommerce7.asmx", "GetOrder", new XElement(Ns + "orderId", "1002"))
+                .Element(Ns + "GetOrderResult").Element(Ns + "Order");
+            Assert.Equal("Seattle", (string)order.Element(Ns + "Packages").Element(Ns + "Package").Element(Ns + "Destination").Element(Ns + "City"));
+            Assert.Equal("3", (string)order.Element(Ns + "ShippingCharge"));
+        }
     }
 }

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="GaldeVan.ShippingAgent.AbleCommerce7.AgentService" %>
