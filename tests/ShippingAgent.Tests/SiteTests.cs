@@ -55,5 +55,14 @@ namespace GaldeVan.ShippingAgent.Tests
             Assert.Equal("Seattle", (string)order.Element(Ns + "Packages").Element(Ns + "Package").Element(Ns + "Destination").Element(Ns + "City"));
             Assert.Equal("3", (string)order.Element(Ns + "ShippingCharge"));
         }
+
+        [Fact]
+        public void StoreFront72AnswersGetPackageFromItsDataFile()
+        {
+            var package = Call("StoreFront72.asmx", "GetPackage", new XElement(Ns + "orderId", "1001"),
+                new XElement(Ns + "packageId", "b11")).Element(Ns + "GetPackageResult").Element(Ns + "Package");
+            Assert.Equal("2", (string)package.Element(Ns + "Items").Element(Ns + "Item").Element(Ns + "Quantity"));
+            Assert.Equal("UPS Ground", (string)package.Element(Ns + "MethodName"));
+        }
     }
 }

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="GaldeVan.ShippingAgent.StoreFront72.AgentService" %>
