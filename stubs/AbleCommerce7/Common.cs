@@ -4,7 +4,6 @@
 // site folder), or from the file given to StandInStore.Load.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using CommerceBuilder.Catalog;
 using CommerceBuilder.Orders;
 using CommerceBuilder.Products;
@@ -74,11 +73,6 @@ namespace CommerceBuilder.Common
         public double ToDouble()
         {
             return (double)value;
-        }
-
-        public override string ToString()
-        {
-            return value.ToString(CultureInfo.InvariantCulture);
         }
     }
 

@@ -25,7 +25,6 @@ namespace CommerceBuilder.Shipping
     public class ShipMethod
     {
         public int ShipMethodId { get; set; }
-        public string Name { get; set; }
         public ShipMethodType ShipMethodType { get; set; }
         public int ShipGatewayId { get; set; }
 

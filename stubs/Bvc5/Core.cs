@@ -51,7 +51,7 @@ namespace BVSoftware.Bvc5.Core
             data = StandInXml.Read<StandInStore>(path);
         }
 
-        // The record with the given bvin, or a new empty one as BV Commerce answers.
+        // The record with the given bvin, or a new empty one (the agent checks the bvin of what it finds).
         internal static T Find<T>(IEnumerable<T> records, Func<T, string> bvin, string value) where T : new()
         {
             foreach (T record in records)

@@ -14,16 +14,14 @@ namespace StoreFront.BusinessRule.Management
 
     public class CSearchDate
     {
-        public enum DateRange { FirstEverOrder, Custom }
+        public enum DateRange { FirstEverOrder }
 
         public CSearchDate(DateRange dateRange, string fromDate, string toDate)
         {
-            Range = dateRange;
             FromDate = DateTime.Parse(fromDate);
             ToDate = DateTime.Parse(toDate);
         }
 
-        public DateRange Range { get; set; }
         public DateTime FromDate { get; set; }
         public DateTime ToDate { get; set; }
     }
@@ -54,7 +52,6 @@ namespace StoreFront.BusinessRule.Management
 
     public class COrderTracking
     {
-        public string TrackingNumber { get; set; }
         public string SentDate { get; set; }
     }
 
@@ -118,7 +115,7 @@ namespace StoreFront.BusinessRule.Management
         {
             DataRow row = StandInStore.Row("Tracking", "(VendorName='' OR VendorName IS NULL) AND ShipToAddressID=" + addressId
                 + " AND BackOrderFlag=" + backOrderFlag);
-            return new COrderTracking { TrackingNumber = StandInStore.Value<string>(row, "TrackingNumber"), SentDate = StandInStore.Value<string>(row, "SentDate") };
+            return new COrderTracking { SentDate = StandInStore.Value<string>(row, "SentDate") };
         }
 
         public void Dispose()

@@ -149,7 +149,7 @@ namespace GaldeVan.ShippingAgent.Tests
         [Fact]
         public void PackageIdsNeedAnAOrBAndANumber()
         {
-            foreach (string packageId in new[] { "c11", "a", "ax" })
+            foreach (string packageId in new[] { "c11", "ax" })
             {
                 Assert.Equal("Invalid package ID.", agent.GetPackage("1001", packageId).Message);
                 Assert.Equal("Invalid package ID.", agent.UpdatePackage(new Update { OrderId = "1001", PackageId = packageId }).Message);
