@@ -14,8 +14,20 @@ using System.Xml.Linq;
 
 internal static class StandInXml
 {
+    private static readonly object loadLock = new object();
+
+    // The store's data, loaded on first use from the file named by the appSettings key.
+    public static T LoadOnce<T>(ref T data, string key, Action<string> load) where T : class
+    {
+        lock (loadLock)
+        {
+            if (data == null) load(ConfiguredPath(key));
+            return data;
+        }
+    }
+
     // The data file named by the appSettings key, relative to the site folder.
-    public static string ConfiguredPath(string key)
+    private static string ConfiguredPath(string key)
     {
         string root = HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory;
         string file = ConfigurationManager.AppSettings[key];

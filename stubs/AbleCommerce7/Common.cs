@@ -16,7 +16,6 @@ namespace CommerceBuilder.Common
 {
     public class StandInStore
     {
-        private static readonly object loadLock = new object();
         private static StandInStore data;
 
         public Store Store { get; set; } = new Store();
@@ -32,14 +31,7 @@ namespace CommerceBuilder.Common
 
         public static StandInStore Data
         {
-            get
-            {
-                lock (loadLock)
-                {
-                    if (data == null) Load(StandInXml.ConfiguredPath("AbleCommerce7DataFile"));
-                    return data;
-                }
-            }
+            get { return StandInXml.LoadOnce(ref data, "AbleCommerce7DataFile", Load); }
         }
 
         public static void Load(string path)

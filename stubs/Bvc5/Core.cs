@@ -15,7 +15,6 @@ namespace BVSoftware.Bvc5.Core
 {
     public class StandInStore
     {
-        private static readonly object loadLock = new object();
         private static StandInStore data;
 
         public SiteSettings Settings { get; set; } = new SiteSettings();
@@ -36,14 +35,7 @@ namespace BVSoftware.Bvc5.Core
 
         public static StandInStore Data
         {
-            get
-            {
-                lock (loadLock)
-                {
-                    if (data == null) Load(StandInXml.ConfiguredPath("Bvc5DataFile"));
-                    return data;
-                }
-            }
+            get { return StandInXml.LoadOnce(ref data, "Bvc5DataFile", Load); }
         }
 
         public static void Load(string path)

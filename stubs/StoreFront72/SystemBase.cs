@@ -29,19 +29,11 @@ OrderItemAttributes: OrderItemID:int Name AttributeType Value
 OrderPayments: OrderUID:int CardType PONumber LastFourDigits CreditCardNumber
 Tracking: UID:int ShipToAddressID:int BackOrderFlag:int VendorName TrackingNumber SentDate";
 
-        private static readonly object loadLock = new object();
         private static DataSet data;
 
         public static DataSet Data
         {
-            get
-            {
-                lock (loadLock)
-                {
-                    if (data == null) Load(StandInXml.ConfiguredPath("StoreFront72DataFile"));
-                    return data;
-                }
-            }
+            get { return StandInXml.LoadOnce(ref data, "StoreFront72DataFile", Load); }
         }
 
         public static void Load(string path)
