@@ -218,7 +218,7 @@ namespace GaldeVan.ShippingAgent
         protected static string RemoveHtmlTags(string value)
         {
             return System.Text.RegularExpressions.Regex.Replace(value,
-                @"</?(\w+)*|/?>", String.Empty).Replace("&nbsp;", " ").
+                @"</?\w+[^>]*>", String.Empty).Replace("&nbsp;", " ").
                 Replace("  ", " ");
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -29,6 +30,8 @@ namespace GaldeVan.ShippingAgent.Tests
         {
             Assert.Equal(new[] { "1002", "1004" }, Numbers(agent.GetNewOrders("1001", 10)));
             Assert.Equal(new[] { "1002" }, Numbers(agent.GetNewOrders("1001", 1)));
+            StandInStore.Data.Tables["Orders"].Select("UID=4")[0]["OrderNumber"] = 10004;
+            Assert.Equal(new[] { "1002", "10004" }, Numbers(agent.GetNewOrders("1001", 10)));
         }
 
         [Fact]
@@ -62,6 +65,17 @@ namespace GaldeVan.ShippingAgent.Tests
         }
 
         [Fact]
+        public void GetOrderShowsNoMarkupAndNoMoreThanFourCardDigits()
+        {
+            DataRow order = StandInStore.Data.Tables["Orders"].Select("UID=1")[0];
+            order["Status"] = "<font color=\"red\">Pending</font>";
+            StandInStore.Data.Tables["OrderPayments"].Select("OrderUID=1")[0]["LastFourDigits"] = "4111111111111111";
+            var result = agent.GetOrder("1001").Order;
+            Assert.Equal("Pending", result.OrderStatus);
+            Assert.Equal("Visa -1111", result.Payments.Single().Description);
+        }
+
+        [Fact]
         public void GetOrderInventoryCountsTrackedProducts()
         {
             var result = agent.GetOrderInventory("1001");
@@ -80,6 +94,8 @@ namespace GaldeVan.ShippingAgent.Tests
             Assert.Equal(new[] { "1004" }, Numbers(agent.GetOrdersByRange(null, null, null, null, "1001", 10)));
             Assert.Equal("Invalid end order number.",
                 Assert.Throws<DetailedSoapException>(() => agent.GetOrdersByRange(null, "9999", null, null, null, 1)).Message);
+            StandInStore.Data.Tables["Orders"].Select("UID=4")[0]["OrderNumber"] = 10004;
+            Assert.Equal(new[] { "1001", "10004" }, Numbers(agent.GetOrdersByRange(null, null, null, null, null, 10)));
         }
 
         [Fact]

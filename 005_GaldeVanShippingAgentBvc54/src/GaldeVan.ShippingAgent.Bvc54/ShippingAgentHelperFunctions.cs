@@ -122,7 +122,7 @@ namespace GaldeVan.ShippingAgent
 
         public static string RemoveHtmlTags(string value)
         {
-            return (Regex.Replace(value, @"</?(\w+)*|/?>", string.Empty).Replace("&nbsp;", " ").Replace("  ", " "));
+            return (Regex.Replace(value, @"</?\w+[^>]*>", string.Empty).Replace("&nbsp;", " ").Replace("  ", " "));
         }
 
         public static string SplitCompoundName(string name)

@@ -164,7 +164,7 @@ namespace GaldeVan.ShippingAgent
 		/// <returns>The value minus the HTML tags.</returns>
 		public static string RemoveHtmlTags(string value)
 		{
-			return Regex.Replace(value, @"</?(\w+)*|/?>", String.Empty).Replace("&nbsp;", " ").Replace("  ", " ");
+			return Regex.Replace(value, @"</?\w+[^>]*>", String.Empty).Replace("&nbsp;", " ").Replace("  ", " ");
 		}
 
 		/// <summary>

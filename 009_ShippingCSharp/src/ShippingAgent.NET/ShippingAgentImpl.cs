@@ -701,10 +701,10 @@ namespace GaldeVan.ShippingAgent {
               if (endOrderDate > DateTime.MinValue) {
                 switch (StoreFrontConfiguration.DataBase) {
                   case DatabaseType.dbMsAccess:
-                    sql += " AND (CDate(o.DateOrdered) <= #" + endOrderDate.ToShortDateString() + "#)";
+                    sql += " AND (CDate(o.DateOrdered) < #" + endOrderDate.AddDays(1).ToShortDateString() + "#)";
                     break;
                   case DatabaseType.dbMsSql:
-                    sql += " AND (CONVERT(DATETIME, o.DateOrdered) <= '" + endOrderDate.ToShortDateString() + "')";
+                    sql += " AND (CONVERT(DATETIME, o.DateOrdered) < '" + endOrderDate.AddDays(1).ToShortDateString() + "')";
                     break;
                 }
               }
@@ -1692,7 +1692,10 @@ namespace GaldeVan.ShippingAgent {
         private static string GetCreditCardNumber(COrderPayment sfOrderPayment) {
           // Use the last four digits:
           if (sfOrderPayment.LastFourDigits != null && sfOrderPayment.LastFourDigits != String.Empty) {
-            return sfOrderPayment.LastFourDigits;
+            if (sfOrderPayment.LastFourDigits.Length <= 4) {
+              return sfOrderPayment.LastFourDigits;
+            }
+            return sfOrderPayment.LastFourDigits.Substring(sfOrderPayment.LastFourDigits.Length - 4);
           }
           // Derive the last four digits from the full number:
           if (sfOrderPayment.CreditCardNumber != null && sfOrderPayment.CreditCardNumber != String.Empty) {

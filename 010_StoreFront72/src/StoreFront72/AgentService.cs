@@ -75,7 +75,7 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 
 			// StoreFront can sort by total and date of order, but not by order number. (This is in OrderListTable.aspx.cs.)
 			// Do our own sorting by order number, since that's the user's only choice.
-            ret.Sort(delegate(OrderResult x, OrderResult y) { return x.Order.OrderNumber.CompareTo(y.Order.OrderNumber); });
+            ret.Sort(delegate(OrderResult x, OrderResult y) { return Int64.Parse(x.Order.OrderNumber).CompareTo(Int64.Parse(y.Order.OrderNumber)); });
 			return ret;
 		}
 
@@ -185,7 +185,7 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 
 			// StoreFront can sort by total and date of order, but not by order number. (This is in OrderListTable.aspx.cs.)
 			// Do our own sorting by order number, since that's the user's only choice.
-            ret.Sort(delegate(OrderResult x, OrderResult y) { return x.Order.OrderNumber.CompareTo(y.Order.OrderNumber); });
+            ret.Sort(delegate(OrderResult x, OrderResult y) { return Int64.Parse(x.Order.OrderNumber).CompareTo(Int64.Parse(y.Order.OrderNumber)); });
 			return ret;
 		}
 
@@ -748,7 +748,8 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 		{
 			// sfOrderPayment also contains all or part of the credit card number in the LastFourDigits field in recent versions of StoreFront
 			if (!String.IsNullOrEmpty(sfOrderPayment.LastFourDigits))
-				return sfOrderPayment.LastFourDigits;
+				return sfOrderPayment.LastFourDigits.Length <= 4 ? sfOrderPayment.LastFourDigits :
+					sfOrderPayment.LastFourDigits.Substring(sfOrderPayment.LastFourDigits.Length - 4);
 			// if they didn't exist, the old StoreFront code get decrypted the credit card number
 
 			if (!String.IsNullOrEmpty(sfOrderPayment.CreditCardNumber))

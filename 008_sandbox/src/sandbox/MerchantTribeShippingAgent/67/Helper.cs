@@ -57,7 +57,7 @@ namespace GaldeVan.ShippingAgent
 
         public static string RemoveHtmlTags(string value)
         {
-            string returnString = Regex.Replace(value, @"</?(\w+)*|/?>", string.Empty);
+            string returnString = Regex.Replace(value, @"</?\w+[^>]*>", string.Empty);
             returnString = returnString.Replace("&nbsp;", " ");
             returnString = returnString.Replace("  ", " ");
             return returnString;

@@ -73,7 +73,7 @@ namespace GaldeVan.ShippingAgent
         public static string RemoveHtmlTags(string value)
         {
             // regular expression to remove tags
-            string output = Regex.Replace(value, @"</?(\w+)*|/?>", string.Empty);
+            string output = Regex.Replace(value, @"</?\w+[^>]*>", string.Empty);
             // fix up html space code with actual space
             output = output.Replace("&nbsp;", " ");
             // fix up any double spaces created by tag removal
