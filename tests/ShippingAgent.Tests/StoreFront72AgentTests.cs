@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -67,8 +66,7 @@ namespace GaldeVan.ShippingAgent.Tests
         [Fact]
         public void GetOrderShowsNoMarkupAndNoMoreThanFourCardDigits()
         {
-            DataRow order = StandInStore.Data.Tables["Orders"].Select("UID=1")[0];
-            order["Status"] = "<font color=\"red\">Pending</font>";
+            StandInStore.Data.Tables["Orders"].Select("UID=1")[0]["Status"] = "<font color=\"red\">Pending</font>";
             StandInStore.Data.Tables["OrderPayments"].Select("OrderUID=1")[0]["LastFourDigits"] = "4111111111111111";
             var result = agent.GetOrder("1001").Order;
             Assert.Equal("Pending", result.OrderStatus);
