@@ -7,12 +7,12 @@ using System.Web.Security;
 using System.Xml;
 using System.Security.Principal;
 using System.Diagnostics.CodeAnalysis;
-using GaldeVan.StoreFrontSecurity;
+using StoreFrontSecurity;
 using System.Xml.Schema;
 using System.Xml.Serialization.Advanced;
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;
-using GaldeVan.StoreFront.Data;
+using StoreFront.DataAccess;
 
 namespace GaldeVan.ShippingAgent
 {

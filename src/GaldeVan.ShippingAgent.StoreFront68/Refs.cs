@@ -6,8 +6,8 @@ using System.Web.SessionState;
 using System.Web.Security;
 using System.Xml;
 using System.Security.Principal;
-using GaldeVan.StoreFrontSecurity;
-using GaldeVan.StoreFront.Data;
+using StoreFrontSecurity;
+using StoreFront.DataAccess;
 
 namespace GaldeVan.ShippingAgent
 {
