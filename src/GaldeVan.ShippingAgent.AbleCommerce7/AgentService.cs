@@ -19,7 +19,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
 {
     [WebService
     (
-        Namespace = "http://galdevan.net/ShippingAgent/2008-09-18",
+        Namespace = DefaultNamespace,
         Description = "Shipping Agent for AbleCommerce 7.0 by GaldeVan."
     )]
     public class AgentService : AgentServiceBase
@@ -293,7 +293,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
                 // add a note to the order if any inventory was sent
                 if (itemCounts.Count > 0)
                 {
-                    string message = string.Format("The order item inventory has been exported by Shipping Agent to {0}.", (HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress));
+                    string message = string.Format(OrderInventoryExportedText, (HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress));
                     cbOrder.Notes.Add(new CommerceBuilder.Orders.OrderNote(cbOrder.OrderId, 0, DateTime.UtcNow, message, NoteType.SystemPrivate));
                     cbOrder.Notes.Save();
                 }
@@ -418,7 +418,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
                 order.Packages = BuildPackages(cbOrder);
                 order.ShippingCharge = BuildShippingCharge(cbOrder.Items);
                 // add note
-                string message = string.Format("The order has been exported by Shipping Agent to {0}.", (HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress));
+                string message = string.Format(OrderExportedText, (HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress));
                 cbOrder.Notes.Add(new CommerceBuilder.Orders.OrderNote(cbOrder.OrderId, 0, DateTime.UtcNow, message, NoteType.SystemPrivate));
                 cbOrder.Notes.Save();
                 // return the result
@@ -636,7 +636,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
             if (changesMade.Count > 0)
             {
                 string note = string.Join(" ", changesMade.ToArray());                
-                string message = String.Format("The order has been changed by Shipping Agent: {0}", note);
+                string message = String.Format(OrderUpdateText, note);
                 cbShipment.Order.Notes.Add(new CommerceBuilder.Orders.OrderNote(cbShipment.OrderId, 0, DateTime.UtcNow, message, NoteType.SystemPrivate));
                 cbShipment.Order.Notes.Save();
                 // return the order result

@@ -15,7 +15,7 @@ namespace GaldeVan.ShippingAgent.Bvc5
     /// <summary>
     /// The web service endpoint for Shipping Agent.
     /// </summary>
-    [WebService(Namespace="http://galdevan.net/ShippingAgent/2008-09-18", Description="Shipping Agent for BV Commerce 5 by GaldeVan.")]
+    [WebService(Namespace=DefaultNamespace, Description="Shipping Agent for BV Commerce 5 by GaldeVan.")]
     public class AgentService : AgentServiceBase
     {
         protected override List<OrderResult> GetNewOrdersFromStore(string lastOrderNumber, int maxCount)
@@ -302,7 +302,7 @@ namespace GaldeVan.ShippingAgent.Bvc5
                 // Write to the order note.
                 if (inventoryList.Count > 0)
                 {
-                    string message = string.Format("The order item inventory has been exported by Shipping Agent to {0}.", HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress);
+                    string message = string.Format(OrderInventoryExportedText, HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress);
                     bvOrder.AddNote(new OrderNote { Note = message, NoteType = OrderNoteType.System });
                 }
             }
@@ -477,7 +477,7 @@ namespace GaldeVan.ShippingAgent.Bvc5
                 order.Packages = BuildPackages(bvOrder.Bvin);
 
                 // Write to the order note.
-                string message = string.Format("The order has been exported by Shipping Agent to {0}.", HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress);
+                string message = string.Format(OrderExportedText, HttpContext.Current == null ? "(no IP in request)" : HttpContext.Current.Request.UserHostAddress);
                 bvOrder.AddNote(new OrderNote { Note = message, NoteType = OrderNoteType.System });
 
                 // Compose the result.
@@ -826,7 +826,7 @@ namespace GaldeVan.ShippingAgent.Bvc5
             if (messages.Count > 0)
             {
                 string message = string.Join(" ", messages.ToArray());
-                string note = string.Format("The order has been changed by Shipping Agent: {0}", message);
+                string note = string.Format(OrderUpdateText, message);
                 bvOrder.AddNote(new OrderNote { Note = note, NoteType = OrderNoteType.System });
 
                 // Run the order workflow.

@@ -5,7 +5,7 @@ using System.Web.Services;
 
 namespace GaldeVan.ShippingAgent.Mock {
 
-  [WebService(Namespace = "http://galdevan.net/ShippingAgent/2008-09-18", Description = "Mock Shipping Agent by GaldeVan.")]
+  [WebService(Namespace = DefaultNamespace, Description = "Mock Shipping Agent by GaldeVan.")]
   public class AgentService: AgentServiceBase {
 
     #region Implementation ----------------------------------

@@ -15,7 +15,7 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 	/// <summary>
 	/// Provides access to shipping information from StoreFront 7.2.
 	/// </summary>
-	[WebService(Namespace = "http://galdevan.net/ShippingAgent/2008-09-18",
+	[WebService(Namespace = DefaultNamespace,
 		Description = "Shipping Agent for StoreFront 7.2 by GaldeVan.")]
 	public class AgentService : AgentServiceBase
 	{

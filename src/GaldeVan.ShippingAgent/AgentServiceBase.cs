@@ -8,7 +8,7 @@ namespace GaldeVan.ShippingAgent
     public abstract class AgentServiceBase : WebService
     {
         public const string DefaultNamespace =
-            "http://shipping-service.example/ShippingAgent/2008-09-18";
+            "http://galdevan.net/ShippingAgent/2008-09-18";
 
         protected const string OrderExportedText =
             "The order has been exported by Shipping Agent to {0}.";
