@@ -38,18 +38,18 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 			// a starting point for the date search.
 			CSearchDate searchDate = new CSearchDate(CSearchDate.DateRange.FirstEverOrder, DateTime.MinValue.ToString(),
 				DateTime.MaxValue.ToString());
-			long l = 0;
+			long lastNumber = 0;
 			if (String.IsNullOrEmpty(lastOrderNumber))
 				searchDate.FromDate = DateTime.Today;
 			else
 			{
-				if (!Int64.TryParse(lastOrderNumber, out l))
+				if (!Int64.TryParse(lastOrderNumber, out lastNumber))
 					throw new ApplicationException("Invalid last order number.");
-				using (CManagement manager1 = new CManagement(new sfSearchContainer { OrderNumber = l }))
+				using (CManagement manager = new CManagement(new sfSearchContainer { OrderNumber = lastNumber }))
 				{
 					// we could do this also by searching for the date, but CType.CDate takes about 7 ms per call and can throw an
 					// exception, so this is a more efficient approach.
-					ArrayList resultList = manager1.OrderSummary;
+					ArrayList resultList = manager.OrderSummary;
 					if (resultList.Count == 0)
 						throw new ApplicationException("Invalid last order number.");
 					DateTime? lastDate = ConvertToDateTime(((COrderManagmentSummary)resultList[0]).OrderDate);
@@ -59,12 +59,12 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 			}
 
 			// search by date, adding results until we have the maximum or get past the last order we already returned
-			using (CManagement manager2 = new CManagement(searchDate, ShipStatus.All, PaymentStatus.NotPending))
+			using (CManagement manager = new CManagement(searchDate, ShipStatus.All, PaymentStatus.NotPending))
 			{
-				ArrayList resultList = manager2.OrderSummary;
+				ArrayList resultList = manager.OrderSummary;
 				foreach (COrderManagmentSummary item in resultList)
 				{
-					if (item.OrderNumber > l)
+					if (item.OrderNumber > lastNumber)
 					{
 						ret.Add(BuildOrderResult(item));
 						if (ret.Count == maxCount)
@@ -81,18 +81,18 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 
 		protected override OrderResult GetOrderFromStore(string orderId)
 		{
-			long l;
-			if (!Int64.TryParse(orderId, out l))
+			long orderNumber;
+			if (!Int64.TryParse(orderId, out orderNumber))
 				throw new ApplicationException("Invalid order ID.");
-			return BuildOrderResult(l);
+			return BuildOrderResult(orderNumber);
 		}
 
 		protected override InventoryResult GetOrderInventoryFromStore(string orderId)
 		{
-			long l;
-			if (!Int64.TryParse(orderId, out l))
+			long orderNumber;
+			if (!Int64.TryParse(orderId, out orderNumber))
 				throw new ApplicationException("Invalid order ID.");
-			using (CManagement manager = new CManagement(l))
+			using (CManagement manager = new CManagement(orderNumber))
 			{
 				ArrayList resultList = manager.OrderSummary;
 				if (resultList.Count == 0)
@@ -115,16 +115,16 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 				searchDate.FromDate = startOrderDate.Value;
 			if (endOrderDate.HasValue)
 				searchDate.ToDate = endOrderDate.Value;
-			long l = 0, m = 0, n = 0;
+			long startNumber = 0, endNumber = 0, lastNumber = 0;
 			if (!String.IsNullOrEmpty(startOrderNumber))
 			{
-				if (!Int64.TryParse(startOrderNumber, out l))
+				if (!Int64.TryParse(startOrderNumber, out startNumber))
 					throw new ApplicationException("Invalid start order number.");
-				using (CManagement manager1 = new CManagement(new sfSearchContainer { OrderNumber = l }))
+				using (CManagement manager = new CManagement(new sfSearchContainer { OrderNumber = startNumber }))
 				{
 					// we could do this also by searching for the date, but CType.CDate takes about 7 ms per call and can throw an
 					// exception, so this is a more efficient approach.
-					ArrayList resultList = manager1.OrderSummary;
+					ArrayList resultList = manager.OrderSummary;
 					if (resultList.Count == 0)
 						throw new ApplicationException("Invalid start order number.");
 					DateTime? lastDate = ConvertToDateTime(((COrderManagmentSummary)resultList[0]).OrderDate);
@@ -134,13 +134,13 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 			}
 			if (!String.IsNullOrEmpty(endOrderNumber))
 			{
-				if (!Int64.TryParse(endOrderNumber, out m))
+				if (!Int64.TryParse(endOrderNumber, out endNumber))
 					throw new ApplicationException("Invalid end order number.");
-				using (CManagement manager2 = new CManagement(new sfSearchContainer { OrderNumber = m }))
+				using (CManagement manager = new CManagement(new sfSearchContainer { OrderNumber = endNumber }))
 				{
 					// we could do this also by searching for the date, but CType.CDate takes about 7 ms per call and can throw an
 					// exception, so this is a more efficient approach.
-					ArrayList resultList = manager2.OrderSummary;
+					ArrayList resultList = manager.OrderSummary;
 					if (resultList.Count == 0)
 						throw new ApplicationException("Invalid end order number.");
 					DateTime? lastDate = ConvertToDateTime(((COrderManagmentSummary)resultList[0]).OrderDate);
@@ -150,13 +150,13 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 			}
 			if (!String.IsNullOrEmpty(lastOrderNumber))
 			{
-				if (!Int64.TryParse(lastOrderNumber, out n))
+				if (!Int64.TryParse(lastOrderNumber, out lastNumber))
 					throw new ApplicationException("Invalid last order number.");
-				using (CManagement manager3 = new CManagement(new sfSearchContainer { OrderNumber = n }))
+				using (CManagement manager = new CManagement(new sfSearchContainer { OrderNumber = lastNumber }))
 				{
 					// we could do this also by searching for the date, but CType.CDate takes about 7 ms per call and can throw an
 					// exception, so this is a more efficient approach.
-					ArrayList resultList = manager3.OrderSummary;
+					ArrayList resultList = manager.OrderSummary;
 					if (resultList.Count == 0)
 						throw new ApplicationException("Invalid last order number.");
 					DateTime? lastDate = ConvertToDateTime(((COrderManagmentSummary)resultList[0]).OrderDate);
@@ -166,15 +166,15 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 			}
 
 			// search by date, adding results until we have the maximum or get past the last order we already returned
-			using (CManagement manager4 = new CManagement(searchDate, ShipStatus.Pending, PaymentStatus.NotPending))
+			using (CManagement manager = new CManagement(searchDate, ShipStatus.Pending, PaymentStatus.NotPending))
 			{
-				ArrayList resultList = manager4.OrderSummary;
+				ArrayList resultList = manager.OrderSummary;
 				foreach (COrderManagmentSummary item in resultList)
 				{
-					if ((String.IsNullOrEmpty(startOrderNumber) || item.OrderNumber >= l) &&
-						(String.IsNullOrEmpty(lastOrderNumber) || item.OrderNumber > n))
+					if ((String.IsNullOrEmpty(startOrderNumber) || item.OrderNumber >= startNumber) &&
+						(String.IsNullOrEmpty(lastOrderNumber) || item.OrderNumber > lastNumber))
 					{
-						if (!String.IsNullOrEmpty(endOrderNumber) && item.OrderNumber > m)
+						if (!String.IsNullOrEmpty(endOrderNumber) && item.OrderNumber > endNumber)
 							break;
 						ret.Add(BuildOrderResult(item));
 						if (ret.Count == maxCount)
@@ -191,8 +191,8 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 
 		protected override PackageResult GetPackageFromStore(string orderId, string packageId)
 		{
-			long l;
-			if (!Int64.TryParse(orderId, out l))
+			long orderNumber;
+			if (!Int64.TryParse(orderId, out orderNumber))
 				throw new ApplicationException("Invalid order ID.");
 			bool isOrigin;
 			if (packageId.StartsWith("a", StringComparison.InvariantCultureIgnoreCase))
@@ -201,13 +201,13 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 				isOrigin = true;
 			else
 				throw new ApplicationException("Invalid package ID.");
-			long l2;
-			if (!Int64.TryParse(packageId.Substring(1), out l2))
+			long addressId;
+			if (!Int64.TryParse(packageId.Substring(1), out addressId))
 				throw new ApplicationException("Invalid package ID.");
 
-			using (COrder order = new COrder(l))
+			using (COrder order = new COrder(orderNumber))
 				foreach (COrderAddress address in order.OrderAddresses)
-					if (address.Address.ID == l2)
+					if (address.Address.ID == addressId)
 						return BuildPackageResult(order, address, isOrigin);
 			// order address not found
 			throw new ApplicationException("Invalid order or shipment ID.");
@@ -238,8 +238,8 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 
 		protected override OrderResult UpdatePackageInStore(Update update)
 		{
-			long l;
-			if (!Int64.TryParse(update.OrderId, out l))
+			long orderNumber;
+			if (!Int64.TryParse(update.OrderId, out orderNumber))
 				throw new ApplicationException("Invalid order ID.");
 			bool isOrigin;
 			if (update.PackageId.StartsWith("a", StringComparison.InvariantCultureIgnoreCase))
@@ -248,13 +248,13 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 				isOrigin = true;
 			else
 				throw new ApplicationException("Invalid package ID.");
-			long l2;
-			if (!Int64.TryParse(update.PackageId.Substring(1), out l2))
+			long addressId;
+			if (!Int64.TryParse(update.PackageId.Substring(1), out addressId))
 				throw new ApplicationException("Invalid package ID.");
 
-			using (COrder order = new COrder(l))
+			using (COrder order = new COrder(orderNumber))
 				foreach (COrderAddress address in order.OrderAddresses)
-					if (address.Address.ID == l2)
+					if (address.Address.ID == addressId)
 						return BuildUpdateResult(update, order, address, isOrigin);
 			// order address not found
 			throw new ApplicationException("Invalid order and shipment ID.");
