@@ -285,7 +285,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
                     {
                         ItemCount itemCount = new ItemCount();
                         itemCount.ItemId = cbOrderItem.OrderItemId.ToString();
-                        itemCount.Count = (double)cbOrderItem.Product.InStock;
+                        itemCount.Count = cbOrderItem.Product.InStock;
                         // add to list
                         itemCounts.Add(itemCount);
                     }
@@ -320,7 +320,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
                     item.LineTotal = cbItem.ExtendedPrice.ToDecimal();
                     item.Name = cbItem.Name;
                     item.Price = cbItem.Price.ToDecimal();
-                    item.Quantity = (double)cbItem.Quantity;
+                    item.Quantity = cbItem.Quantity;
                     item.Shippable = cbItem.Shippable != Shippable.No;
                     // variant
                     if (!string.IsNullOrEmpty(cbItem.VariantName)) descriptionParts.Add(cbItem.VariantName);
@@ -333,7 +333,7 @@ namespace GaldeVan.ShippingAgent.AbleCommerce7
                     {
                         // inventory
                         if (store.EnableInventory && (cbItem.Product.InventoryMode != InventoryMode.None))
-                            item.Inventory = (double)cbItem.Product.InStock;
+                            item.Inventory = cbItem.Product.InStock;
                         // manufacturer
                         if (cbItem.Product.Manufacturer != null)
                         {

@@ -88,14 +88,14 @@ namespace GaldeVan.ShippingAgent.Mock {
     protected override List<OrderResult> GetOrdersByRangeFromStore(string startOrderNumber, string endOrderNumber, DateTime? startOrderDate, DateTime? endOrderDate, string lastOrderNumber, int maxCount) {
       List<OrderResult> results = new List<OrderResult>();
 
-      int last = 0;
-      int count = 100;
+      int first = 0;
+      int end = 100;
 
       if (!string.IsNullOrEmpty(startOrderNumber)) {
-        if (!int.TryParse(startOrderNumber.Substring(1), out last)) {
+        if (!int.TryParse(startOrderNumber.Substring(1), out first)) {
           throw new ApplicationException(string.Format("Invalid starting order number '{0}'.", startOrderNumber));
         } else {
-          last -= 1000;
+          first -= 1000;
         }
       }
 
@@ -104,27 +104,27 @@ namespace GaldeVan.ShippingAgent.Mock {
         if (!int.TryParse(lastOrderNumber.Substring(1), out i)) {
           throw new ApplicationException(string.Format("Invalid last order number '{0}'.", lastOrderNumber));
         } else {
-          last = i - 999;
+          first = i - 999;
         }
       }
 
       if (!string.IsNullOrEmpty(endOrderNumber)) {
-        if (!int.TryParse(endOrderNumber.Substring(1), out count)) {
+        if (!int.TryParse(endOrderNumber.Substring(1), out end)) {
           throw new ApplicationException(string.Format("Invalid ending order number '{0}'.", endOrderNumber));
         } else {
-          count -= 1000;
+          end -= 1000;
         }
       }
 
-      if (last < 0) {
-        throw new ApplicationException(string.Format("Invalid starting order number '{0}'.", last));
+      if (first < 0) {
+        throw new ApplicationException(string.Format("Invalid starting order number '{0}'.", first));
       }
 
-      if (count > 100) {
-        throw new ApplicationException(string.Format("Invalid ending order number '{0}'.", count));
+      if (end > 100) {
+        throw new ApplicationException(string.Format("Invalid ending order number '{0}'.", end));
       }
 
-      for (int i = last; i <= count; i++) {
+      for (int i = first; i <= end; i++) {
         OrderResult result = GetOrder(i.ToString());
         result.Order.Packages = new List<PackageResult>(new PackageResult[] { GetPackage(i.ToString(), i.ToString()) });
         results.Add(result);
