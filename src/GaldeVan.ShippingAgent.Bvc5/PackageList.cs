@@ -12,18 +12,18 @@ namespace GaldeVan.ShippingAgent.Bvc5
     {
         public decimal GetTotalQuantity(string bvin)
         {
-            decimal tq = 0;
+            decimal totalQuantity = 0;
             foreach (Package p in this)
             {
                 foreach (PackageItem pi in p.Items)
                 {
                     if (pi.LineItemBvin.Equals(bvin, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        tq += pi.Quantity;
+                        totalQuantity += pi.Quantity;
                     }
                 }
             }
-            return tq;
+            return totalQuantity;
         }
     }
 }
