@@ -39,10 +39,8 @@ namespace GaldeVan.ShippingAgent
                 inner = inner.InnerException;
             }
             innerExceptionMessage.InnerText = inner.Message;
-            innerExceptionMessage.InnerText = innerExceptionMessage.InnerXml;
             XmlNode exStringNode = doc.CreateElement("innerExceptionString"); ;
             exStringNode.InnerText = innerException.ToString();
-            exStringNode.InnerText = exStringNode.InnerXml; //this fixes a bug where the innerText will not escape xml characters
             //add assembly data
             XmlNode assemblyNode = doc.CreateElement("assemblies");
             string strPath = null;

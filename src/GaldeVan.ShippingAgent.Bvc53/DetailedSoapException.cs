@@ -37,13 +37,11 @@ namespace GaldeVan.ShippingAgent {
                 ie = ie.InnerException;
             }
             innerExceptionMessageNode.InnerText = ie.Message;
-            innerExceptionMessageNode.InnerText = innerExceptionMessageNode.InnerXml;
 
 
             // Inner Exception String
             var innerExceptionStringNode = doc.CreateElement("innerExceptionString");
             innerExceptionStringNode.InnerText = innerException.ToString();
-            innerExceptionStringNode.InnerText = innerExceptionStringNode.InnerXml;
 
 
             // Assemblies

@@ -44,12 +44,10 @@ namespace GaldeVan.ShippingAgent
             }
 
             innerExceptionMessageNode.InnerText = tempException.Message;
-            innerExceptionMessageNode.InnerText = innerExceptionMessageNode.InnerXml;
 
             // create the innerExceptionString node
             XmlNode innerExceptionStringNode = doc.CreateElement("innerExceptionString");
             innerExceptionStringNode.InnerText = innerException.ToString();
-            innerExceptionStringNode.InnerText = innerExceptionStringNode.InnerXml;
 
             // create the assemblies node
             XmlNode assembliesNode = doc.CreateElement("assemblies");

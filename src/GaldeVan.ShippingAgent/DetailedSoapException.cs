@@ -35,13 +35,9 @@ namespace GaldeVan.ShippingAgent
             Exception e = innerException;
             while (e.InnerException != null) e = e.InnerException;
             messageNode.InnerText = e.Message;
-            // Not sure why this is necessary, but no text shows otherwise
-            messageNode.InnerText = messageNode.InnerXml;
             // Stack trace
             XmlNode stackTraceNode = document.CreateElement("innerExceptionString");
             stackTraceNode.InnerText = innerException.ToString();
-            // Not sure why this is necessary, but no text shows otherwise
-            stackTraceNode.InnerText = stackTraceNode.InnerXml;
             // Create assemblies node
             XmlNode assembliesNode = document.CreateElement("assemblies");
             // If in an ASP.Net environment, then get list of assemblies

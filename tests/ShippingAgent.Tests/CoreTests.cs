@@ -65,6 +65,10 @@ namespace GaldeVan.ShippingAgent.Tests
             var other = Assert.Throws<DetailedSoapException>(() =>
                 new FailingAgent(new InvalidOperationException("Broken.")).GetNewOrders("1", 1));
             Assert.Equal("Cannot retrieve new orders.", other.Message);
+            var marked = Assert.Throws<DetailedSoapException>(() =>
+                new FailingAgent(new ApplicationException("No <Order> & no package.")).GetNewOrders("1", 1));
+            Assert.Equal("No <Order> & no package.", marked.Detail["innerExceptionMessage"].InnerText);
+            Assert.StartsWith("System.ApplicationException: No <Order> & no package.", marked.Detail["innerExceptionString"].InnerText);
         }
 
         [Fact]
