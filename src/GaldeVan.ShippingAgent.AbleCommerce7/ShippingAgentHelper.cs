@@ -113,7 +113,7 @@ namespace GaldeVan.ShippingAgent
             string temp1 = StringOrNull(s1);
             string temp2 = StringOrNull(s2);
             if ((temp1 == null) && (temp2 == null)) return true;
-            return String.Equals(s1, s2, stringComparison);
+            return String.Equals(temp1, temp2, stringComparison);
         }
     }
 }

@@ -170,7 +170,7 @@ namespace GaldeVan.ShippingAgent
             {
                 return true;
             }
-            return string.Equals(s1, s2, stringComparison);
+            return string.Equals(x, y, stringComparison);
         }
         #endregion
     }

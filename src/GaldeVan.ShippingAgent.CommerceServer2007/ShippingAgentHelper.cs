@@ -233,7 +233,7 @@ namespace GaldeVan.ShippingAgent
 			if ((t1 == null) && (t2 == null))
 				return true;
 
-			return string.Equals(s1, s2, stringComparison);
+			return string.Equals(t1, t2, stringComparison);
 		}
 
 		#endregion

@@ -92,7 +92,7 @@ namespace GaldeVan.ShippingAgent
                 return true;
             }
 
-            return string.Compare(s1, s2, ignoreCase) == 0;
+            return string.Compare(a, b, ignoreCase) == 0;
         }
     }
 
