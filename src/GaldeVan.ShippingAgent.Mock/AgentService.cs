@@ -169,7 +169,7 @@ namespace GaldeVan.ShippingAgent.Mock {
       package.Length = 6;
       package.MethodId = "1";
       package.MethodName = "Standard Shipping";
-      package.OrderId = packageId;
+      package.OrderId = orderId;
       package.RateProviderId = "1";
       package.RateProviderName = "Mock";
       package.ShipDate = null;

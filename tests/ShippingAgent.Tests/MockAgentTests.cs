@@ -48,6 +48,7 @@ namespace GaldeVan.ShippingAgent.Tests
             Assert.True(result.Success);
             Assert.Equal("7", result.Package.PackageId);
             Assert.Equal(5, result.Package.Weight);
+            Assert.Equal("3", agent.GetPackage("3", "4").Package.OrderId);
         }
 
         [Fact]
