@@ -508,7 +508,7 @@ namespace GaldeVan.ShippingAgent.Bvc5
 
             try
             {
-                if (!bvPackage.HasShipped && bvPackage.Height == 0 && bvPackage.Weight == 0 && bvPackage.Length == 0)
+                if (!bvPackage.HasShipped && bvPackage.Height == 0 && bvPackage.Width == 0 && bvPackage.Length == 0)
                 {
                     BVSoftware.Bvc5.Core.Shipping.ShippingGroup shippingGroup = new BVSoftware.Bvc5.Core.Shipping.ShippingGroup();
                     foreach (BVSoftware.Bvc5.Core.Shipping.PackageItem bvPackageItem in bvPackage.Items)
@@ -737,7 +737,7 @@ namespace GaldeVan.ShippingAgent.Bvc5
                     bvOrder.ShippingAddress.City = update.Destination.City;
                     bvOrder.ShippingAddress.Company = update.Destination.Company;
                     bvOrder.ShippingAddress.CountryBvin = bvCountry.Bvin;
-                    bvOrder.ShippingAddress.CountryName = bvCountry.IsoCode;
+                    bvOrder.ShippingAddress.CountryName = string.IsNullOrEmpty(bvCountry.IsoCode) ? bvCountry.DisplayName : bvCountry.IsoCode;
                     bvOrder.ShippingAddress.Fax = update.Destination.Fax;
                     bvOrder.ShippingAddress.FirstName = update.Destination.FirstName;
                     bvOrder.ShippingAddress.LastName = update.Destination.LastName;

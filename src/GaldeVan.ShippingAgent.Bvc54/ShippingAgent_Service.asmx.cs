@@ -750,7 +750,7 @@ namespace GaldeVan.ShippingAgent
             {
                 if (!bvPackage.HasShipped
                     && bvPackage.Height == 0
-                    && bvPackage.Weight == 0
+                    && bvPackage.Width == 0
                     && bvPackage.Length == 0)
                 {
                     ShippingGroup tempGroup = new ShippingGroup();
@@ -975,7 +975,7 @@ namespace GaldeVan.ShippingAgent
                     bvOrder.ShippingAddress.City = update.Destination.City;
                     bvOrder.ShippingAddress.Company = update.Destination.Company;
                     bvOrder.ShippingAddress.CountryBvin = country.Bvin;
-                    bvOrder.ShippingAddress.CountryName = country.IsoCode;
+                    bvOrder.ShippingAddress.CountryName = String.IsNullOrEmpty(country.IsoCode) ? country.DisplayName : country.IsoCode;
                     bvOrder.ShippingAddress.Fax = update.Destination.Fax;
                     bvOrder.ShippingAddress.FirstName = update.Destination.FirstName;
                     bvOrder.ShippingAddress.LastName = update.Destination.LastName;

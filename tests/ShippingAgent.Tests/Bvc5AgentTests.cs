@@ -107,6 +107,12 @@ namespace GaldeVan.ShippingAgent.Tests
             Assert.Equal("Shop", package.Warehouse.Company);
             Assert.Equal(2, package.Items.Single().Quantity);
             Assert.Null(package.ShipDate);
+            var k1 = StandInStore.Data.Packages.Single(p => p.Bvin == "k1");
+            k1.Length = k1.Width = k1.Height = 0;
+            package = agent.GetPackage("o1", "k1").Package;
+            Assert.Equal(7.874, package.Length, 3);
+            Assert.Equal(3.937, package.Width, 3);
+            Assert.Equal(4.409, package.Weight, 3);
         }
 
         [Fact]
@@ -141,6 +147,9 @@ namespace GaldeVan.ShippingAgent.Tests
             Assert.Contains("The order has been changed by Shipping Agent: " + result.Message,
                 StoreOrder("o1").Notes.Select(n => n.Note));
             Assert.Equal("0bd9414e-00a0-414e-8eb7-61121358a609:o1", StandInStore.Data.WorkflowRuns.Single());
+            agent.UpdatePackage(new Update { OrderId = "o1", PackageId = "k1", Destination = new ShippingAddress {
+                FirstName = "Ann", LastName = "Lee", Line1 = "7 Oak Ave", City = "Seattle", Country = "Atlantis" } });
+            Assert.Equal("Atlantis", agent.GetPackage("o1", "k1").Package.Destination.Country);
         }
 
         [Fact]
