@@ -627,6 +627,7 @@ namespace GaldeVan.ShippingAgent
             System.DateTime latestDate = System.DateTime.UtcNow;
 
             int found;
+            int purchaseOrderCount = 0;
             using (System.Data.DataSet purchaseOrdersDataSet =
                 purchaseOrderManager.SearchPurchaseOrders(searchClause, searchOptions, out found))
             {
@@ -636,6 +637,7 @@ namespace GaldeVan.ShippingAgent
                     System.Guid orderGroupId = (System.Guid)purchaseOrdersRow["OrderGroupId"];
                     latestDate = (System.DateTime)purchaseOrdersRow["LastModified"];
                     PurchaseOrder purchaseOrder = OrderContext.GetPurchaseOrder(soldToId, orderGroupId);
+                    purchaseOrderCount++;
 
                     foreach (OrderForm orderForm in purchaseOrder.OrderForms)
                     {
@@ -652,7 +654,7 @@ namespace GaldeVan.ShippingAgent
             OrderPage orderPage = new OrderPage();
             orderPage.Key = latestDate.ToBinary().ToString();
             orderPage.Orders = orders.ToArray();
-            orderPage.Remaining = found - orders.Count;
+            orderPage.Remaining = found - purchaseOrderCount;
             return orderPage;
         } // GetNewAndUpdatedOrdersFromStore
 
@@ -835,6 +837,7 @@ namespace GaldeVan.ShippingAgent
             List<string> orders = new List<string>();
             string lastTrackingNumber = null;
             int found;
+            int purchaseOrderCount = 0;
             using (System.Data.DataSet purchaseOrdersDataSet =
                 purchaseOrderManager.SearchPurchaseOrders(searchClause, searchOptions, out found))
             {
@@ -843,6 +846,7 @@ namespace GaldeVan.ShippingAgent
                     System.Guid soldToId = (System.Guid)purchaseOrdersRow["SoldToId"];
                     System.Guid orderGroupId = (System.Guid)purchaseOrdersRow["OrderGroupId"];
                     PurchaseOrder purchaseOrder = OrderContext.GetPurchaseOrder(soldToId, orderGroupId);
+                    purchaseOrderCount++;
                     lastTrackingNumber = purchaseOrder.TrackingNumber;
 
                     foreach (OrderForm orderForm in purchaseOrder.OrderForms)
@@ -860,7 +864,7 @@ namespace GaldeVan.ShippingAgent
             OrderPage orderPage = new OrderPage();
             orderPage.Key = lastTrackingNumber;
             orderPage.Orders = orders.ToArray();
-            orderPage.Remaining = found - orders.Count;
+            orderPage.Remaining = found - purchaseOrderCount;
             return orderPage;
         } // GetOrdersByRangeFromStore
 
@@ -1486,7 +1490,7 @@ namespace GaldeVan.ShippingAgent
             {
                 order.BillingAddress = csOrderForm.Payments.Count > 0 ? BuildAddress(
                     csAddresses[csOrderForm.Payments[0].BillingAddressId], null) : BuildAddress(
-                    csAddresses[csOrderForm.ParentOrderGroup.SoldToAddressId], csOrderForm.ParentOrderGroup.SoldToName);
+                    csAddresses[csOrderForm.ParentOrderGroup.SoldToAddressId], null);
                 order.Charges = BuildOrderCharges(csOrderForm);
                 order.Customer = BuildCustomer(csOrderForm.ParentOrderGroup.SoldToId);
                 order.CustomerUrl = null;
