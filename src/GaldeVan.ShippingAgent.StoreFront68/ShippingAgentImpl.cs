@@ -491,7 +491,7 @@ namespace GaldeVan.ShippingAgent {
               if (orderStatusList != null && orderStatusList != String.Empty) {
                 ArrayList statusCriteria = new ArrayList();
                 foreach (string status in orderStatusList.Split(new char[] {',', ';'})) {
-                  switch (status) {
+                  switch (status.Trim()) {
                     case ORDER_STATUS_PENDING: // Orders shipments that are pending.
                       statusCriteria.Add("(SUM(a.Pending) > 0 OR SUM(a.BOPending) > 0)");
                       break;
@@ -500,12 +500,14 @@ namespace GaldeVan.ShippingAgent {
                       break;
                   } // switch
                 }
-                criteria.Add("(" + String.Join(" OR ", (string[]) statusCriteria.ToArray(typeof(string))) + ")");
+                if (statusCriteria.Count > 0) {
+                  criteria.Add("(" + String.Join(" OR ", (string[]) statusCriteria.ToArray(typeof(string))) + ")");
+                }
               }
               if (paymentStatusList != null && paymentStatusList != String.Empty) {
                 ArrayList paymentCriteria = new ArrayList();
                 foreach (string status in paymentStatusList.Split(new char[] {',', ';'})) {
-                  switch (status) {
+                  switch (status.Trim()) {
                     case PAYMENT_STATUS_PAID: // Orders with payments in full.
                       paymentCriteria.Add("(o.PaymentsPending = 0 AND o.BOPaymentsPending = 0)");
                       break;
@@ -514,7 +516,9 @@ namespace GaldeVan.ShippingAgent {
                       break;
                   } // switch
                 }
-                criteria.Add("(" + String.Join(" OR ", (string[]) paymentCriteria.ToArray(typeof(string))) + ")");
+                if (paymentCriteria.Count > 0) {
+                  criteria.Add("(" + String.Join(" OR ", (string[]) paymentCriteria.ToArray(typeof(string))) + ")");
+                }
               }
               
               // NOTE: The SQL standard uses the reserved word GROUP 
@@ -714,7 +718,7 @@ namespace GaldeVan.ShippingAgent {
               if (orderStatusList != null && orderStatusList != String.Empty) {
                 ArrayList statusCriteria = new ArrayList();
                 foreach (string status in orderStatusList.Split(new char[] {',', ';'})) {
-                  switch (status) {
+                  switch (status.Trim()) {
                     case ORDER_STATUS_PENDING: // Orders shipments that are pending.
                       statusCriteria.Add("(SUM(a.Pending) > 0 OR SUM(a.BOPending) > 0)");
                       break;
@@ -723,12 +727,14 @@ namespace GaldeVan.ShippingAgent {
                       break;
                   } // switch
                 }
-                criteria.Add("(" + String.Join(" OR ", (string[]) statusCriteria.ToArray(typeof(string))) + ")");
+                if (statusCriteria.Count > 0) {
+                  criteria.Add("(" + String.Join(" OR ", (string[]) statusCriteria.ToArray(typeof(string))) + ")");
+                }
               }
               if (paymentStatusList != null && paymentStatusList != String.Empty) {
                 ArrayList paymentCriteria = new ArrayList();
                 foreach (string status in paymentStatusList.Split(new char[] {',', ';'})) {
-                  switch (status) {
+                  switch (status.Trim()) {
                     case PAYMENT_STATUS_PAID: // Orders with payments in full.
                       paymentCriteria.Add("(o.PaymentsPending = 0 AND o.BOPaymentsPending = 0)");
                       break;
@@ -737,7 +743,9 @@ namespace GaldeVan.ShippingAgent {
                       break;
                   } // switch
                 }
-                criteria.Add("(" + String.Join(" OR ", (string[]) paymentCriteria.ToArray(typeof(string))) + ")");
+                if (paymentCriteria.Count > 0) {
+                  criteria.Add("(" + String.Join(" OR ", (string[]) paymentCriteria.ToArray(typeof(string))) + ")");
+                }
               }
               
               // NOTE: The SQL standard uses the reserved word GROUP 
@@ -1012,6 +1020,10 @@ namespace GaldeVan.ShippingAgent {
           }
           // Validate the Country.
           if (!ShippingAgentHelper.StringsAreEqual(sfOrderAddress.Address.Country, shippingAddress.Country, true)) {
+            return false;
+          }
+          // Validate the Email.
+          if (!ShippingAgentHelper.StringsAreEqual(sfOrderAddress.Address.EMail, shippingAddress.Email, false)) {
             return false;
           }
           // Validate the Fax.
@@ -1939,7 +1951,7 @@ namespace GaldeVan.ShippingAgent {
             if (updates.Count > 0) {
               updateResult = new UpdateResult();
               updateResult.OrderResult = BuildOrderResult(sfOrder.OrderNumber);
-              updateResult.PackageResult = BuildPackageResult(sfOrder, sfOrderAddress, sfBackorder);
+              updateResult.PackageResult = GetPackageFromStore(update.OrderId, update.PackageId);
               updateResult.Message = String.Join(" ", (string[]) updates.ToArray(typeof(string)));
               updateResult.Success = true;
             } else {

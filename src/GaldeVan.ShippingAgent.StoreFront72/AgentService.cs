@@ -274,6 +274,8 @@ namespace GaldeVan.ShippingAgent.StoreFront72
 				return false;
 			if (!StringsAreEqual(sfOrderAddress.Address.Country, shippingAddress.Country, StringComparison.InvariantCultureIgnoreCase))
 				return false;
+			if (!StringsAreEqual(sfOrderAddress.Address.EMail, shippingAddress.Email, StringComparison.CurrentCulture))
+				return false;
 			if (!StringsAreEqual(sfOrderAddress.Address.Fax, shippingAddress.Fax, StringComparison.CurrentCulture))
 				return false;
 			if (!StringsAreEqual(sfOrderAddress.Address.FirstName, shippingAddress.FirstName, StringComparison.CurrentCulture))

@@ -158,6 +158,10 @@ namespace GaldeVan.ShippingAgent.Tests
                 TrackingNumbers = new List<string> { "9400" }, TrackingProviderId = "usps", ShipDate = new DateTime(2008, 9, 17) });
             Assert.True(result.Success);
             Assert.Equal("No change.", result.Message);
+            result = agent.UpdatePackage(new Update { OrderId = "1002", PackageId = "a21",
+                Destination = new ShippingAddress { City = "Tacoma", Email = "ann@mail.test" } });
+            Assert.Equal("Changed shipping address.", result.Message);
+            Assert.Equal("ann@mail.test", StandInStore.Data.Tables["OrderAddresses"].Select("UID=21").Single()["Email"]);
         }
 
         [Fact]
